@@ -24,7 +24,7 @@ internal static partial class Setup
     /// SHA-256 of bestanden.sha256 as lowercase hex. The manifest lists every file's digest, so
     /// this one value pins the whole payload and must change whenever any payload file does.
     /// </summary>
-    private const string ExpectedPayloadHash = "1f832e75c69c0486f789192c3464cc4348aca7170d5619f89bfb8a76166a4aca";
+    private const string ExpectedPayloadHash = "b67c6743a104e030ac94bd275d51fd38d6405f45bd8cd70e91304445b4d0b33f";
     public static readonly int[] Years = new[] { 2024, 2025, 2026, 2027 };
     private static string PayloadBase;
     private static string TemporaryPayload;
@@ -470,6 +470,17 @@ internal static partial class Setup
     /// automatically.
     /// </summary>
     public static bool ShowVersionChoice(int[] discovered) { return discovered.Length > 1; }
+
+    /// <summary>
+    /// Install while a selected version is not installed yet, update when every selected version
+    /// is installed but one is not current, and no action (null) when nothing is selected or every
+    /// selected version is current.
+    /// </summary>
+    public static string InstallationAction(int[] selected, int[] installed, int[] current)
+    {
+        if (selected.Length == 0 || selected.All(current.Contains)) return null;
+        return selected.All(installed.Contains) ? "Bijwerken" : "Installeren";
+    }
 
     private static string StoredApi(string local, string fallback)
     {
