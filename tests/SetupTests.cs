@@ -38,8 +38,8 @@ public class SetupTests
 }
 
 /// <summary>
-/// Starts the API stand-in by its own command on a free port; the host names point at this
-/// machine, so the reports go out as they do from the window.
+/// Starts the API stand-in by its own command on a free port; its host names point at this
+/// machine, so reports go out as they do from the window.
 /// </summary>
 public sealed class StandInApi : IDisposable
 {
@@ -75,21 +75,10 @@ public sealed class StandInApi : IDisposable
     }
 }
 
-public class ReportTests : IClassFixture<StandInApi>
+public class ReportTests
 {
     private const BindingFlags Static = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
     private static readonly Type Setup = Assembly.LoadFrom(SetupTests.SetupExe).GetType("Setup", true);
-    private readonly StandInApi api;
-
-    static ReportTests()
-    {
-        Setup.GetMethod("OpenEmbeddedPayload", Static).Invoke(null, null);
-    }
-
-    public ReportTests(StandInApi api)
-    {
-        this.api = api;
-    }
 
     private static object Call(string name, params object[] arguments)
     {
@@ -105,41 +94,39 @@ public class ReportTests : IClassFixture<StandInApi>
     }
 
     [Fact]
-    public async Task InstallAndUninstallAreRecordedWithTheirHostAndTheirReceiptsDeleted()
+    public async Task InstallAndUninstallAreRecordedWithTheirHostAndOnlyAcceptedReceiptsDeleted()
     {
-        var profile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-        string local = Path.Combine(profile, "Local"), roaming = Path.Combine(profile, "Roaming");
-        Call("Install", local, roaming, api.Api, true, false, null);
-        var installReceipt = LastReceipt;
-        await (Task)Call("ReportInstallation", api.Api);
-        // The window reports an uninstall to the endpoint stored at install time.
-        var stored = (string)Call("StoredApi", local, "https://elsewhere.example/gp/revit/api/v1");
-        Assert.True((bool)Call("Uninstall", local, roaming, stored, true, false));
-        var uninstallReceipt = LastReceipt;
-        await (Task)Call("ReportInstallation", stored);
+        using (var api = new StandInApi())
+        {
+            Call("OpenEmbeddedPayload");
+            var profile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            string local = Path.Combine(profile, "Local"), roaming = Path.Combine(profile, "Roaming");
+            Call("Install", local, roaming, api.Api, true, false, null);
+            var installReceipt = LastReceipt;
+            await (Task)Call("ReportInstallation", api.Api);
+            // The window reports an uninstall to the endpoint stored at install time.
+            var stored = (string)Call("StoredApi", local, "https://elsewhere.example/gp/revit/api/v1");
+            Assert.True((bool)Call("Uninstall", local, roaming, stored, true, false));
+            var uninstallReceipt = LastReceipt;
+            await (Task)Call("ReportInstallation", stored);
 
-        Assert.False(File.Exists(installReceipt));
-        Assert.False(File.Exists(uninstallReceipt));
-        var recorded = File.ReadAllLines(api.Record);
-        Assert.Equal(2, recorded.Length);
-        Assert.StartsWith("www.selector.example:" + new Uri(api.Api).Port + " ", recorded[0]);
-        Assert.Contains("\"event_type\":\"install_completed\"", recorded[0]);
-        Assert.Contains("\"event_type\":\"uninstall_completed\"", recorded[1]);
-    }
+            Assert.False(File.Exists(installReceipt));
+            Assert.False(File.Exists(uninstallReceipt));
+            var recorded = File.ReadAllLines(api.Record);
+            Assert.Equal(2, recorded.Length);
+            Assert.StartsWith("www.selector.example:" + new Uri(api.Api).Port + " ", recorded[0]);
+            Assert.Contains("\"event_type\":\"install_completed\"", recorded[0]);
+            Assert.Contains("\"event_type\":\"uninstall_completed\"", recorded[1]);
 
-    [Fact]
-    public async Task RefusedOrUnreachableReportReturnsFalseAndKeepsTheReceipt()
-    {
-        // A receipt with no event id is not a lifecycle event the API takes.
-        var receipt = Path.GetTempFileName();
-        File.WriteAllText(receipt, "{\"client_version\":\"1.8.0\",\"installed_at\":\"" + DateTime.UtcNow.ToString("o") + "\",\"revit_versions\":[2025]}");
-        var before = File.ReadAllText(api.Record);
-        Assert.False(SendThroughClient(api.Api, receipt));
-        Assert.Equal(before, File.ReadAllText(api.Record));
-
-        var unreachable = new UriBuilder(api.Api) { Port = 1 }.Uri.ToString().TrimEnd('/');
-        Setup.GetField("LastReceipt", Static).SetValue(null, receipt);
-        await (Task)Call("ReportInstallation", unreachable);
-        Assert.True(File.Exists(receipt));
+            // A receipt with no event id is not a lifecycle event the API takes; neither a refusal
+            // nor an unreachable API deletes the receipt.
+            var refused = Path.Combine(profile, "refused.json");
+            File.WriteAllText(refused, "{\"client_version\":\"1.8.0\",\"installed_at\":\"" + DateTime.UtcNow.ToString("o") + "\",\"revit_versions\":[2025]}");
+            Assert.False(SendThroughClient(api.Api, refused));
+            Assert.Equal(2, File.ReadAllLines(api.Record).Length);
+            Setup.GetField("LastReceipt", Static).SetValue(null, refused);
+            await (Task)Call("ReportInstallation", new UriBuilder(api.Api) { Port = 1 }.Uri.ToString().TrimEnd('/'));
+            Assert.True(File.Exists(refused));
+        }
     }
 }
