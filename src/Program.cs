@@ -745,7 +745,7 @@ internal static partial class Setup
                 // An interrupted uninstall must keep all four years and leave LastReceipt
                 // unchanged.
                 try { Uninstall(local, roaming, Production, true, true); } catch (IOException) { interruptedFailed = true; }
-                if (!interruptedFailed || InstalledVersions(local, roaming).Length != 4 || LastReceipt != installReceipt) throw new Exception("Herstel na onderbroken verwijdering mislukt.");
+                if (!interruptedFailed || InstalledVersions(local, roaming).Length != Years.Length || LastReceipt != installReceipt) throw new Exception("Herstel na onderbroken verwijdering mislukt.");
                 var otherPluginManifest = Path.Combine(roaming, "Autodesk", "Revit", "Addins", "2024", "OtherPlugin.addin");
                 File.WriteAllText(otherPluginManifest, "other plugin");
                 var foreignManifest = Path.Combine(roaming, "Autodesk", "Revit", "Addins", "2024", "GPQuabeniaSelector.addin");
@@ -755,7 +755,7 @@ internal static partial class Setup
                 File.WriteAllText(foreignManifest, File.ReadAllText(foreignManifest).Replace("74a30995-32ef-40da-91a0-c26e0ec4d328", "foreign-plugin"));
                 var foreignRejected = false;
                 try { Uninstall(local, roaming, Production, true, false); } catch (IOException) { foreignRejected = true; } finally { File.WriteAllBytes(foreignManifest, originalForeignBytes); }
-                if (!foreignRejected || InstalledVersions(local, roaming).Length != 4) throw new Exception("Registratie van andere installatie niet beschermd.");
+                if (!foreignRejected || InstalledVersions(local, roaming).Length != Years.Length) throw new Exception("Registratie van andere installatie niet beschermd.");
                 var outsideGuardFailed = false;
                 try { SafeTarget(installed, Path.Combine(installed, "..", "outside")); } catch (IOException) { outsideGuardFailed = true; }
                 if (!outsideGuardFailed) throw new Exception("Verwijdering buiten pluginmap niet geweigerd.");
