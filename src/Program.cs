@@ -811,9 +811,9 @@ internal static partial class Setup
             return control;
         }
 
-        public SetupWindow(bool test)
+        public SetupWindow(bool pilot)
         {
-            pilot = test;
+            this.pilot = pilot;
             Caption(this, "ELMERIA Quabenia - Revit-installatie", "ELMERIA Quabenia - Revit installation");
             ClientSize = new Size(620, 480);
             StartPosition = FormStartPosition.CenterScreen;
